@@ -73,9 +73,12 @@ public sealed class PluginTests : IDisposable
         Assert.Contains("[Info: DroneCombinerSpawn] DroneCombinerSpawn v1.0.0", _log.ToString());
     }
 
+    // The edited chance is used, clamped to 0..1.
     [Theory]
     [InlineData("1", 1)]
     [InlineData("0", 0)]
+    [InlineData("2", 1)]
+    [InlineData("-1", 0)]
     public void Settings_EditedSpawnChanceIsUsed(string chance, int stations)
     {
         Load(chance);
@@ -91,5 +94,72 @@ public sealed class PluginTests : IDisposable
         Assert.Equal(2, DirectorCore.instance.freeSpots.Count);
         Assert.StartsWith("iscDroneCombinerStation at spot", Assert.Single(_spawned).name);
         Assert.True(director.interactableCredit < 100);
+    }
+
+    [Fact]
+    public void Client_GetsNoStation()
+    {
+        Load("1");
+        NetworkServer.active = false;
+        StartStage(100);
+        Assert.Empty(_spawned);
+    }
+
+    // Below MinCredits no marker is set, so a later call spawns; after that the marker stops a second station.
+    [Fact]
+    public void Marker_BelowMinCreditsRetriesThenOneStationPerStage()
+    {
+        Load("1", 200);
+        var director = StartStage(100);
+        Assert.Empty(_spawned);
+        Assert.Null(director.GetComponent<CombinerSpawnedMarker>());
+        for (int i = 0; i < 2; i++)
+        {
+            director.interactableCredit = 300;
+            director.PopulateScene();
+            Assert.Single(_spawned);
+        }
+        Assert.Equal(2, DirectorCore.instance.freeSpots.Count);
+    }
+
+    [Fact]
+    public void NoFreeSpot_WarnsAndPopulateSceneStillRuns()
+    {
+        Load("1");
+        var director = StartStage(100, spots: 0);
+        Assert.Empty(_spawned);
+        Assert.Contains("[Warning: DroneCombinerSpawn] DroneCombinerSpawn: 无人机组合站生成失败", _log.ToString());
+        Assert.True(director.interactableCredit < 100);
+    }
+
+    [Fact]
+    public void ThrowingListener_IsLoggedAndPopulateSceneStillRuns()
+    {
+        Load("1");
+        Action<SceneDirector, GameObject, DirectorCard> thrower = (d, s, c) => throw new InvalidOperationException("listener broke");
+        SceneDirector.onSpawnInteractableServer += thrower;
+        try
+        {
+            var director = StartStage(100);
+            Assert.Matches(@"\[Error: DroneCombinerSpawn\] .*listener broke", _log.ToString());
+            Assert.True(director.interactableCredit < 100);
+        }
+        finally
+        {
+            SceneDirector.onSpawnInteractableServer -= thrower;
+        }
+    }
+
+    [Fact]
+    public void MissingCard_WarnsAndIsNotLoadedAgain()
+    {
+        Addressables.Catalogue.Remove(CardAddress);
+        Load("1");
+        var director = StartStage(100);
+        Assert.Contains($"[Warning: DroneCombinerSpawn] DroneCombinerSpawn: 资产 {CardAddress} 加载失败", _log.ToString());
+        Assert.True(director.interactableCredit < 100);
+        InstallCard();
+        StartStage(100);
+        Assert.Empty(_spawned);
     }
 }
